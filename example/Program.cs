@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using CalteNor;
+
+namespace CalteNor.Example
+{
+    /// <summary>
+    /// Does the host program's part: catches a crash and hands it to CalteNor.
+    /// Arguments: [details] [screenshot.png]
+    /// </summary>
+    public static class Program
+    {
+        public static async Task Main(string[] args)
+        {
+            var details = args.Length > 0 ? args[0] : null;
+            var screenshot = args.Length > 1 ? File.ReadAllBytes(args[1]) : null;
+            var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            var user = Environment.UserName;
+
+            Exception crash;
+            try
+            {
+                try
+                {
+                    throw new InvalidOperationException("The example's inner failure.");
+                }
+                catch (Exception inner)
+                {
+                    throw new ApplicationException("The example crashed.", inner);
+                }
+            }
+            catch (Exception exception)
+            {
+                crash = exception;
+            }
+
+            ValvovoLogger.Log(crash, version);
+            Console.WriteLine("Log(exception, {0})", version);
+
+            ValvovoLogger.Log(crash, details, version, user);
+            Console.WriteLine("Log(exception, details, {0}, {1})", version, user);
+
+            await ValvovoLogger.LogAsync(crash, version);
+            Console.WriteLine("LogAsync(exception, {0})", version);
+
+            await ValvovoLogger.LogAsync(crash, details, screenshot, version, user);
+            Console.WriteLine("LogAsync(exception, details, screenshot, {0}, {1})", version, user);
+        }
+    }
+}
