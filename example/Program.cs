@@ -1,14 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using CalteNor;
+using CalteNor.Model;
+using CalteNor.Service;
 
 namespace CalteNor.Example
 {
     /// <summary>
     /// Does the host program's part: catches a crash and hands it to CalteNor.
-    /// Arguments: [details] [screenshot.png]
+    /// Arguments: [details] [screenshot.png, also attached to the App Center report]
     /// </summary>
     public static class Program
     {
@@ -47,6 +51,22 @@ namespace CalteNor.Example
 
             await ValvovoLogger.LogAsync(crash, details, screenshot, version, user);
             Console.WriteLine("LogAsync(exception, details, screenshot, {0}, {1})", version, user);
+
+            var crashLog = new CrashLog(crash, Assembly.GetExecutingAssembly(), Process.GetCurrentProcess(), version, user);
+            var service = new CrashReportService("http://localhost:5080/logs?Api-Version=1.0.0", "example-app", "example-install");
+
+            var result = await service.UploadCrash(crashLog, details);
+            Console.WriteLine("UploadCrash(crashLog, details): {0} {1}", result, service.ErrorMessage);
+
+            var attachments = new List<ErrorAttachmentInfo>();
+            if (args.Length > 1)
+            {
+                var attachment = new ErrorAttachmentInfo(Assembly.GetExecutingAssembly(), version);
+                attachment.InitFromFile("image/png", args[1]);
+                attachments.Add(attachment);
+            }
+            result = await service.UploadCrash(crashLog, attachments);
+            Console.WriteLine("UploadCrash(crashLog, attachments): {0} {1}", result, service.ErrorMessage);
         }
     }
 }

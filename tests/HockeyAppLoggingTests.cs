@@ -1,9 +1,7 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using CrashServer;
 using Xunit;
 
 namespace CalteNor.Tests
@@ -11,51 +9,14 @@ namespace CalteNor.Tests
     /// <summary>
     /// ValvovoLogger through the HockeyApp logger, against the stand-in server on the port of the tests' App.config.
     /// </summary>
-    public class HockeyAppLoggingTests : IDisposable
+    public class HockeyAppLoggingTests : StandInTests
     {
-        private static readonly byte[] PngSignature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
-
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "caltenor-" + Guid.NewGuid().ToString("N"));
-        private readonly Server _server;
-
-        public HockeyAppLoggingTests()
-        {
-            var uploadUrl = new Uri(ConfigurationManager.AppSettings["HockeyAppUploadCrashURL"]);
-            _server = new Server(uploadUrl.GetLeftPart(UriPartial.Authority) + "/", _folder);
-        }
-
-        public void Dispose()
-        {
-            _server.Dispose();
-            if (Directory.Exists(_folder))
-                Directory.Delete(_folder, true);
-        }
-
-        private static Exception Crash()
-        {
-            try
-            {
-                try
-                {
-                    throw new InvalidOperationException("inner failure");
-                }
-                catch (Exception inner)
-                {
-                    throw new ApplicationException("outer failure", inner);
-                }
-            }
-            catch (Exception exception)
-            {
-                return exception;
-            }
-        }
-
         /// <summary>
         /// The one crash the stand-in saved: its parts' file names, after the log file's content is checked.
         /// </summary>
         private string SavedCrash(out string[] files)
         {
-            var crash = Directory.GetDirectories(Path.Combine(_folder, "test-app")).Single();
+            var crash = Directory.GetDirectories(Path.Combine(Folder, "test-app")).Single();
             files = Directory.GetFiles(crash).Select(Path.GetFileName).OrderBy(name => name).ToArray();
 
             var log = File.ReadAllText(Path.Combine(crash, "log.log"));
@@ -131,22 +92,9 @@ namespace CalteNor.Tests
         [Fact]
         public void LogSettingNone_SendsNothing()
         {
-            Directory.CreateDirectory(_folder);
-            var config = Path.Combine(_folder, "none.config");
-            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
-                .Replace("key=\"LogSetting\" value=\"full\"", "key=\"LogSetting\" value=\"none\""));
-            var domain = AppDomain.CreateDomain("LogSetting none", null,
-                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
-            try
-            {
-                domain.DoCallBack(() => ValvovoLogger.Log(Crash(), "1.2.3"));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            RunWithSetting("LogSetting", "none", () => ValvovoLogger.Log(Crash(), "1.2.3"));
 
-            Assert.False(Directory.Exists(Path.Combine(_folder, "test-app")));
+            Assert.False(Directory.Exists(Path.Combine(Folder, "test-app")));
         }
     }
 }

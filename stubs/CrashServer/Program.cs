@@ -1,4 +1,4 @@
-// Stand-in for the HockeyApp crash upload server, which can't be had:
+// Stand-in for the HockeyApp crash upload and App Center ingestion servers, which can't be had:
 // mono CrashServer.exe <prefix, e.g. http://localhost:5080/> <folder>, running until stopped.
 using System;
 using System.Threading;

@@ -1,6 +1,7 @@
-// Stand-in for the HockeyApp crash upload server, which can't be had: it takes
-// POST {prefix}api/2/apps/{appId}/crashes/upload as multipart/form-data and saves each part
-// under <folder>/<appId>/<crash id>/.
+// Stand-in for the HockeyApp crash upload and App Center ingestion servers, which can't be had:
+// it takes POST {prefix}api/2/apps/{appId}/crashes/upload as multipart/form-data and saves each part
+// under <folder>/<appId>/<crash id>/, and POST {prefix}logs as JSON, saved as
+// <folder>/<app-secret>/<correlation id>.json.
 using System;
 using System.IO;
 using System.Linq;
@@ -11,6 +12,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace CrashServer
 {
@@ -68,6 +70,8 @@ namespace CrashServer
 
             if (request.HttpMethod == "POST" && upload.Success)
                 await SaveCrash(upload.Groups[1].Value, request, response);
+            else if (request.HttpMethod == "POST" && path == "logs")
+                await SaveLogs(request, response);
             else
                 Answer(response, 404, new { message = "Not found: " + request.HttpMethod + " " + request.Url.AbsolutePath });
         }
@@ -98,6 +102,55 @@ namespace CrashServer
 
             Console.WriteLine(line);
             Answer(response, 201, new { id = crashId });
+        }
+
+        private async Task SaveLogs(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            var appSecret = request.Headers["app-secret"];
+            if (string.IsNullOrEmpty(appSecret) || string.IsNullOrEmpty(request.Headers["install-id"]))
+            {
+                Answer(response, 401, new { message = "The app-secret and install-id headers are required." });
+                return;
+            }
+
+            string body;
+            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                body = await reader.ReadToEndAsync();
+
+            JArray logs;
+            try
+            {
+                logs = JObject.Parse(body)["logs"] as JArray;
+            }
+            catch (JsonException)
+            {
+                logs = null;
+            }
+            if (logs == null)
+            {
+                Answer(response, 400, new { message = "The body is not JSON with a logs array." });
+                return;
+            }
+
+            var correlationId = Guid.NewGuid().ToString();
+            var appFolder = Directory.CreateDirectory(Path.Combine(_folder, appSecret)).FullName;
+            File.WriteAllText(Path.Combine(appFolder, correlationId + ".json"), body);
+            var line = new StringBuilder(correlationId);
+            foreach (var log in logs)
+            {
+                line.Append(" " + log["type"] + ":" + log["id"]);
+                if (log["errorId"] != null)
+                    line.Append(" errorId:" + log["errorId"] + " fileName:" + log["fileName"]);
+            }
+
+            Console.WriteLine(line);
+            Answer(response, 200, new
+            {
+                status = "Success",
+                validDiagnosticsIds = logs.Select(log => (string)log["id"]),
+                throttledDiagnosticsIds = new string[0],
+                correlationId
+            });
         }
 
         private static string Unquote(string value)
