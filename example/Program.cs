@@ -20,7 +20,8 @@ namespace CalteNor.Example
         {
             var details = args.Length > 0 ? args[0] : null;
             var screenshot = args.Length > 1 ? File.ReadAllBytes(args[1]) : null;
-            var version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            var assembly = Assembly.GetExecutingAssembly();
+            var version = assembly.GetName().Version.ToString();
             var user = Environment.UserName;
 
             Exception crash;
@@ -52,7 +53,7 @@ namespace CalteNor.Example
             await ValvovoLogger.LogAsync(crash, details, screenshot, version, user);
             Console.WriteLine("LogAsync(exception, details, screenshot, {0}, {1})", version, user);
 
-            var crashLog = new CrashLog(crash, Assembly.GetExecutingAssembly(), Process.GetCurrentProcess(), version, user);
+            var crashLog = new CrashLog(crash, assembly, Process.GetCurrentProcess(), version, user);
             var service = new CrashReportService("http://localhost:5080/logs?Api-Version=1.0.0", "example-app", "example-install");
 
             var result = await service.UploadCrash(crashLog, details);
@@ -61,7 +62,7 @@ namespace CalteNor.Example
             var attachments = new List<ErrorAttachmentInfo>();
             if (args.Length > 1)
             {
-                var attachment = new ErrorAttachmentInfo(Assembly.GetExecutingAssembly(), version);
+                var attachment = new ErrorAttachmentInfo(assembly, version);
                 attachment.InitFromFile("image/png", args[1]);
                 attachments.Add(attachment);
             }
