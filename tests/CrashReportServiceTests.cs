@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Net;
 using System.Reflection;
 using System.Text;
@@ -88,6 +89,17 @@ namespace CalteNor.Tests
             Assert.Equal("notes.txt", (string)logs[1]["fileName"]);
             Assert.Equal("from a file", Decode(logs[1]));
             Assert.Equal("from a stream", Decode(logs[2]));
+        }
+
+        [Fact]
+        public void CrashLog_OfACrashInGeneratedCode_KeepsEachFrame()
+        {
+            var generated = Expression.Lambda<Action>(Expression.Throw(Expression.Constant(new InvalidOperationException("generated failure")))).Compile();
+
+            var crashLog = new CrashLog(Record.Exception(generated), TestAssembly, Process.GetCurrentProcess(), "1.2.3", "the user");
+
+            Assert.Equal("generated failure", crashLog.exception.message);
+            Assert.NotEmpty(crashLog.exception.frames);
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace CalteNor
         {
             get
             {
-                return Convert.ToBoolean(Microsoft.Win32.Registry.GetValue(keyFlags, valScreenShot, true));
+                return Convert.ToBoolean(Microsoft.Win32.Registry.GetValue(keyFlags, valScreenShot, true) ?? true);
             }
         }
 
@@ -34,7 +34,7 @@ namespace CalteNor
         {
             get
             {
-                return Convert.ToBoolean(Microsoft.Win32.Registry.GetValue(keyOptions, valRunState, true));
+                return Convert.ToBoolean(Microsoft.Win32.Registry.GetValue(keyOptions, valRunState, true) ?? true);
             }
         }
     }

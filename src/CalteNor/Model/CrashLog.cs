@@ -192,8 +192,8 @@ namespace CalteNor.Model
                 var errorFrame = stackTrace.GetFrame(errorIndex);
                 eachFrame = new StackFrameInfo();
                 eachFrame.lineNumber = errorFrame.GetFileLineNumber();
-                eachFrame.methodName = errorFrame.GetMethod().Name;
-                eachFrame.className = errorFrame.GetMethod().ReflectedType.FullName;
+                eachFrame.methodName = errorFrame.GetMethod()?.Name;
+                eachFrame.className = errorFrame.GetMethod()?.ReflectedType?.FullName;
                 eachFrame.fileName = errorFrame.GetFileName();
                 stackFrames.Add(eachFrame);
             }
