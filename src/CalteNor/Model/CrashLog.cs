@@ -138,8 +138,6 @@ namespace CalteNor.Model
             if (executeProcess == null)
                 throw new ArgumentNullException("executeProcess");
 
-            Process executeProcessFixed = executeProcess;
-
             AppVersion = appVersion;
             ExecuteAssemly = executeAssembly;
 
@@ -162,8 +160,8 @@ namespace CalteNor.Model
             else
                 userId = userName;
 
-            processId = executeProcessFixed.Id;
-            processName = executeProcessFixed.ProcessName;
+            processId = executeProcess.Id;
+            processName = executeProcess.ProcessName;
 
             #region Exeption
             exception.type = ex.GetType().ToString();
@@ -313,7 +311,7 @@ namespace CalteNor.Model
 
             if (executeAssembly != null)
             {
-                if (string.IsNullOrWhiteSpace(appVer) || string.IsNullOrWhiteSpace(appVer))
+                if (string.IsNullOrWhiteSpace(appVer))
                 {
                     appVersion = CurrentVersion(executeAssembly);
                     sdkVersion = CurrentVersion(executeAssembly);
@@ -471,10 +469,7 @@ namespace CalteNor.Model
             InitData();
             this.contentType = contentType;
             if (!isBase64)
-            {
-                byte[] serverText = System.Text.Encoding.UTF8.GetBytes(data);
-                this.data = Convert.ToBase64String(serverText);
-            }
+                this.data = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(data));
             else
                 this.data = data;
 
