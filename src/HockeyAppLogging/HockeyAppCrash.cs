@@ -19,11 +19,10 @@ namespace CalteNor.HockeyApp
 
         private string GetCrashFormat()
         {
-            Assembly callerAssembly = Assembly.GetExecutingAssembly();
-            var bundleIdentifier = Configuration.LogConfiguration.HockeyAppTemplateFilePath;
+            Assembly executingAssembly = Assembly.GetExecutingAssembly();
 
-            using (Stream fileStream = callerAssembly.GetManifestResourceStream(bundleIdentifier))
-            using (StreamReader sr = new StreamReader(fileStream))
+            using (Stream resourceStream = executingAssembly.GetManifestResourceStream(Configuration.LogConfiguration.HockeyAppTemplateResourceName))
+            using (StreamReader sr = new StreamReader(resourceStream))
             {
                 return sr.ReadToEnd();
             }

@@ -15,6 +15,6 @@ namespace CalteNor.Configuration
         public static string HockeyAppApplicationId { get { return ConfigurationManager.AppSettings["HockeyAppApplicationId"]; } }
         public static string HockeyAppApplicationBundleIdentifier { get { return ConfigurationManager.AppSettings["HockeyAppApplicationBundleIdentifier"]; } }
         public static string HockeyAppCrashReporterKey { get { return ConfigurationManager.AppSettings["HockeyAppCrashReporterKey"]; } }
-        public static string HockeyAppTemplateFilePath { get { return "CalteNor.HockeyApp.HockeyAppLogFileTemplate.txt"; } }
+        public static string HockeyAppTemplateResourceName { get { return "CalteNor.HockeyApp.HockeyAppLogFileTemplate.txt"; } }
     }
 }
