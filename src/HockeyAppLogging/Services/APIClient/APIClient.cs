@@ -26,13 +26,10 @@ namespace CalteNor.APIClient
         {
             TResult restResponse = default(TResult);
             string serverContent = string.Empty;
-            string requestUrl = string.Empty;
             HttpJsonContent content = null;
 
             try
             {
-                requestUrl = resourceUrl;
-
                 if (data != null)
                     content = new HttpJsonContent(JsonConvert.SerializeObject(data));
 
@@ -40,7 +37,7 @@ namespace CalteNor.APIClient
                 {
                     using (var httpRequest = new HttpRequestMessage())
                     {
-                        httpRequest.RequestUri = new Uri(requestUrl);
+                        httpRequest.RequestUri = new Uri(resourceUrl);
                         System.Net.ServicePointManager.Expect100Continue = true;
                         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
